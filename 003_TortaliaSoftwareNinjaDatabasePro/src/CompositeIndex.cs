@@ -1,0 +1,297 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace TortaliaSoftware.NinjaDatabasePro
+{
+    /// <summary>
+    /// Keeps every record in NonUniqueItems; a Unique index also keys the same records by their
+    /// serialized value in UniqueItems, so both collections must change together.
+    /// </summary>
+    public class CompositeIndex<T> : BaseCompositeIndex<T> where T : class,new()
+    {
+        protected Dictionary<string, CompositeIndexRecord<T>> UniqueItems = new Dictionary<string, CompositeIndexRecord<T>>();
+        protected List<CompositeIndexRecord<T>> NonUniqueItems = new List<CompositeIndexRecord<T>>();
+
+        /// <summary>
+        /// Saves and restores the index as primary key to serialized value, so the set side assumes
+        /// each key appears once.
+        /// </summary>
+        public override Dictionary<long, string> SerializedDictionary
+        {
+            get
+            {
+                return NonUniqueItems.ToDictionary(item => item.PrimaryKey, item => item.Index);
+            }
+            set
+            {
+                NonUniqueItems = new List<CompositeIndexRecord<T>>(value.Count);
+
+                // UniqueItems is rebuilt only for a Unique index; Dictionary.Add throws if two
+                // restored keys carry the same value.
+                if (Style == IndexTypes.Unique)
+                {
+                    UniqueItems = new Dictionary<string, CompositeIndexRecord<T>>(value.Count);
+                }
+                    
+                // Restored records start with no loaded value and in the order the dictionary
+                // yields them.
+                foreach (var item in value.Select(item => new CompositeIndexRecord<T>(this,item.Key, item.Value)))
+                {
+                    NonUniqueItems.Add(item);
+
+                    if (Style == IndexTypes.Unique)
+                    {
+                        UniqueItems.Add(item.Index, item);
+                    }                    
+                }
+            }
+        }
+
+        /// <summary>
+        /// Drops cached records so each one reloads from the database on its next read.
+        /// </summary>
+        public override void ClearLazyLoadedValues()
+        {
+            foreach (CompositeIndexRecord<T> item in NonUniqueItems)
+            {
+                item.LazyValue = null;
+            }
+        }
+
+
+        public override void Clear()
+        {
+            IsDirty = true;
+            // An empty list is already in order.
+            NeedsSorted = false;
+            UniqueItems.Clear();
+            NonUniqueItems.Clear();
+        }
+
+        public override void Insert(long primaryKey, List<object> indexValues)
+        {
+            // Values are compared as one serialized string, so lists that serialize alike count as
+            // equal.
+            string indexValue = ObjectArrayStringSerializer.Serialize(indexValues);
+
+            if (Style == IndexTypes.Unique && UniqueItems.ContainsKey(indexValue))
+            {
+                throw new NinjaDbProException(Common.BuildUniqueIndexViolationMessage(indexValues, primaryKey, ClassName, IndexName));
+            }
+            
+            Insert(primaryKey, indexValue);
+        }
+
+        /// <summary>
+        /// Callers check uniqueness before this; UniqueItems.Add still throws on a duplicate value.
+        /// </summary>
+        private void Insert(long primaryKey, string indexValue)
+        {
+            var indexRecord = new CompositeIndexRecord<T>(this, primaryKey, indexValue);
+            IsDirty = true;
+            NeedsSorted = true;
+
+            if (Style == IndexTypes.Unique)
+            {
+                UniqueItems.Add(indexValue, indexRecord);                
+            }
+            
+            NonUniqueItems.Add(indexRecord);
+        }
+
+        public override void Update(long primaryKey, List<object> indexValues)
+        {
+            string indexValue = ObjectArrayStringSerializer.Serialize(indexValues);
+
+            Update(primaryKey, indexValue);
+        }
+
+        /// <summary>
+        /// The unique map changes first so a violation throws before NonUniqueItems is touched.
+        /// </summary>
+        private void Update(long primaryKey, string indexValue)
+        {
+            if (Style == IndexTypes.Unique)
+            {
+                UpdateUniqueIndex(primaryKey, indexValue);               
+            }
+
+            UpdateIndexRecords(primaryKey, indexValue);
+        }
+
+
+        private void UpdateUniqueIndex(long primaryKey, string indexValue)
+        {
+            string msg;
+
+            // The same value already held by this key needs no change; held by any other key it is
+            // a violation.
+            if (UniqueItems.ContainsKey(indexValue))
+            {
+                if (UniqueItems[indexValue].PrimaryKey == primaryKey)
+                {
+                    return; //No need to update
+                }
+
+                msg = Common.BuildUniqueIndexViolationMessage(indexValue.ToString(), primaryKey, ClassName,
+                                                              IndexName);
+                throw new NinjaDbProException(msg);
+            }
+
+            bool foundIndex = false;
+            string removeIndex = null;
+
+            // Finds the old value of this key by a linear scan, since UniqueItems is keyed by
+            // value, not by key.
+            foreach (var o in UniqueItems)
+            {
+                if (o.Value.PrimaryKey != primaryKey) continue;
+                foundIndex = true;
+                removeIndex = o.Key;
+                break;
+            }
+
+            if (foundIndex)
+            {
+                UniqueItems.Remove(removeIndex);
+            }
+
+            var indexRecord = new CompositeIndexRecord<T>(this, primaryKey, indexValue);
+            UniqueItems.Add(indexValue, indexRecord);
+            IsDirty = true;
+        }
+
+        private void UpdateIndexRecords(long primaryKey, string indexValue)
+        {
+            // A key that has no record yet is added, so Update also works as an insert.
+            CompositeIndexRecord<T> indexRecord = NonUniqueItems.FirstOrDefault(o => o.PrimaryKey == primaryKey);
+
+            if (indexRecord == null)
+            {
+                indexRecord = new CompositeIndexRecord<T>(this, primaryKey, indexValue);
+                NonUniqueItems.Add(indexRecord);
+                IsDirty = true;
+                NeedsSorted = true;
+            }
+            else
+            {
+                if (indexRecord.Index != indexValue)
+                {
+                    IsDirty = true;
+                    NeedsSorted = true;
+                    indexRecord.Index = indexValue;
+                    // The cached record is dropped so it reloads after the value changes.
+                    indexRecord.LazyValue = null;
+                }
+            }
+        }
+
+
+        /// <summary>
+        /// Deleting a key that is not present changes nothing and leaves IsDirty as it was.
+        /// </summary>
+        public override void Delete(long primaryKey)
+        {
+            if (Style == IndexTypes.Unique)
+            {
+                if (UniqueItems.Any(o => o.Value.PrimaryKey == primaryKey))
+                {
+                    string itemToRemove = UniqueItems.First(o => o.Value.PrimaryKey == primaryKey).Key;
+                    UniqueItems.Remove(itemToRemove);
+                    IsDirty = true;
+                    NeedsSorted = true;
+                }
+            }
+
+            CompositeIndexRecord<T> indexRecord = NonUniqueItems.FirstOrDefault(o => o.PrimaryKey == primaryKey);
+
+            if (indexRecord != null)
+            {
+                NonUniqueItems.Remove(indexRecord);
+                IsDirty = true;
+                NeedsSorted = true;
+            }
+        }
+
+
+        public override List<long> GetPrimaryKeys(object indexValue)
+        {
+            // The value to find is converted to a string, so callers pass the serialized form.
+            string indexToFind = (string)Common.ChangeType(indexValue, typeof(object), typeof(string));
+
+            List<long> primaryKeys =
+                NonUniqueItems.Where(nonUniqueItem => Common.Compare(nonUniqueItem.Index, indexToFind)).Select(
+                    nonUniqueItem => nonUniqueItem.PrimaryKey).
+                    ToList();
+
+            return primaryKeys;
+        }
+
+
+        /// <summary>
+        /// Orders by the serialized string, so this is text order, not the order of the original
+        /// values.
+        /// </summary>
+        public override List<long> GetAllPrimaryKeysDescending()
+        {
+            var descending = NonUniqueItems
+                .OrderByDescending(o => o.Index)
+                .Select(indexRecord => indexRecord.PrimaryKey)
+                .ToList();
+
+            return descending;
+        }
+
+
+        /// <summary>
+        /// Returns keys in list order, which is index order only after SortIndex has run.
+        /// </summary>
+        public override List<long> GetAllPrimaryKeys()
+        {
+            var descending = NonUniqueItems
+                .Select(indexRecord => indexRecord.PrimaryKey)
+                .ToList();
+
+            return descending;
+        }
+
+
+
+        public override void SortIndex()
+        {
+            NonUniqueItems = NonUniqueItems.OrderBy(o => o.Index).ToList();
+        }
+
+        /// <summary>
+        /// Returns the live list, not a copy, so callers see later inserts and deletes.
+        /// </summary>
+        public override List<CompositeIndexRecord<T>> Query()
+        {
+            return (NonUniqueItems);
+        }
+
+        public override List<CompositeIndexRecord<T>> GetIndexRecordExactMatch(List<object> indexValues)
+        {
+            List<CompositeIndexRecord<T>> results = new List<CompositeIndexRecord<T>>();
+
+            string valueToFind = ObjectArrayStringSerializer.Serialize(indexValues);
+
+            // A Unique index gives at most one match through the dictionary; otherwise every
+            // record is scanned.
+            if (Style == IndexTypes.Unique)
+            {
+                if (UniqueItems.ContainsKey(valueToFind))
+                {
+                    results.Add(UniqueItems[valueToFind]);
+                }
+            }
+            else
+            {
+                results.AddRange(NonUniqueItems.Where(o => o.Index == valueToFind));
+            }
+
+            return (results);
+        }
+    }
+}

@@ -1,0 +1,8 @@
+namespace TortaliaSoftware.NinjaDatabasePro
+{
+    public enum IndexStyle
+    {
+        Unique=0,
+        NonUnique=1
+    }
+}

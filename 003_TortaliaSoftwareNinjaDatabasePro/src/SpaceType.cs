@@ -1,0 +1,15 @@
+namespace TortaliaSoftware.NinjaDatabasePro
+{
+    public enum SpaceType
+    {
+        Free = 1,
+        Flipped = 2,
+        Record = 4,
+        Table = 8,
+        Structure = 16,
+        Header = 32,
+        Freespace = 64,
+        PrimaryKey = 128
+
+    }
+}
