@@ -4,5 +4,8 @@ set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build All.sln
-# STUB-START (the 001 stand-in is started here)
+dotnet build stubs/MailServerStub/MailServerStub.csproj
+dotnet stubs/MailServerStub/bin/Debug/net10.0/MailServerStub.dll & STUB=$!
+trap 'kill $STUB' EXIT
+for i in $(seq 100); do (: </dev/tcp/127.0.0.1/25 && : </dev/tcp/127.0.0.1/10053) 2>/dev/null && break; sleep 0.2; done
 dotnet test All.sln --no-build

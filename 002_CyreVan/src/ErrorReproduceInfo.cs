@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Windows;
+using TortaliaSoftware.Common;
 
 namespace CyreVan
 {

@@ -73,7 +73,7 @@ namespace CyreVan
             // if the box never lost focus.
             if (be != null) be.UpdateSource();
 
-            if (Validation.GetHasError(txtSteps))
+            if (System.Windows.Controls.Validation.GetHasError(txtSteps))
             {
                 return;
             }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace TortaliaSoftware.NinjaDatabasePro
 {
-    public abstract class BaseSingleIndex<T, TIndex> : IIndex where TIndex : IComparable, IComparable<TIndex>, IEquatable<TIndex> where T : class,new()
+    public abstract class BaseSingleIndex<T, TIndex> : IIndex where T : class,new()
     {
         public long Version { get; set; }
         public bool IsDirty { get; set; }
@@ -11,6 +11,8 @@ namespace TortaliaSoftware.NinjaDatabasePro
         public string IndexName { get; set; }
         public IndexStyle Style { get; set; }
         public string ClassName { get; set; }
+        public string PropertyName { get; set; }
+        public NinjaDbPro DatabaseReference { get; internal set; }
 
         public abstract void ClearLazyLoadedValues();
 

@@ -29,7 +29,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
                 // UniqueItems is rebuilt only for a Unique index; Dictionary.Add throws if two
                 // restored keys carry the same value.
-                if (Style == IndexTypes.Unique)
+                if (Style == IndexStyle.Unique)
                 {
                     UniqueItems = new Dictionary<string, CompositeIndexRecord<T>>(value.Count);
                 }
@@ -40,7 +40,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
                 {
                     NonUniqueItems.Add(item);
 
-                    if (Style == IndexTypes.Unique)
+                    if (Style == IndexStyle.Unique)
                     {
                         UniqueItems.Add(item.Index, item);
                     }                    
@@ -75,7 +75,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
             // equal.
             string indexValue = ObjectArrayStringSerializer.Serialize(indexValues);
 
-            if (Style == IndexTypes.Unique && UniqueItems.ContainsKey(indexValue))
+            if (Style == IndexStyle.Unique && UniqueItems.ContainsKey(indexValue))
             {
                 throw new NinjaDbProException(Common.BuildUniqueIndexViolationMessage(indexValues, primaryKey, ClassName, IndexName));
             }
@@ -92,7 +92,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
             IsDirty = true;
             NeedsSorted = true;
 
-            if (Style == IndexTypes.Unique)
+            if (Style == IndexStyle.Unique)
             {
                 UniqueItems.Add(indexValue, indexRecord);                
             }
@@ -112,7 +112,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
         /// </summary>
         private void Update(long primaryKey, string indexValue)
         {
-            if (Style == IndexTypes.Unique)
+            if (Style == IndexStyle.Unique)
             {
                 UpdateUniqueIndex(primaryKey, indexValue);               
             }
@@ -193,7 +193,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
         /// </summary>
         public override void Delete(long primaryKey)
         {
-            if (Style == IndexTypes.Unique)
+            if (Style == IndexStyle.Unique)
             {
                 if (UniqueItems.Any(o => o.Value.PrimaryKey == primaryKey))
                 {
@@ -244,11 +244,14 @@ namespace TortaliaSoftware.NinjaDatabasePro
         }
 
 
-        /// <summary>
-        /// Returns keys in list order, which is index order only after SortIndex has run.
-        /// </summary>
         public override List<long> GetAllPrimaryKeys()
         {
+            if (NeedsSorted)
+            {
+                SortIndex();
+                NeedsSorted = false;
+            }
+
             var descending = NonUniqueItems
                 .Select(indexRecord => indexRecord.PrimaryKey)
                 .ToList();
@@ -279,7 +282,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
             // A Unique index gives at most one match through the dictionary; otherwise every
             // record is scanned.
-            if (Style == IndexTypes.Unique)
+            if (Style == IndexStyle.Unique)
             {
                 if (UniqueItems.ContainsKey(valueToFind))
                 {

@@ -5967,8 +5967,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
             //Get the primary key
             var primaryKeyProperty = GetPrimaryKeyProperty(type);
-            // The cast from object requires a long key; an int key throws InvalidCastException.
-            long primaryKey = (long)primaryKeyProperty.GetValue(value, null);
+            long primaryKey = Convert.ToInt64(primaryKeyProperty.GetValue(value, null));
 
             T loadedValue;
             

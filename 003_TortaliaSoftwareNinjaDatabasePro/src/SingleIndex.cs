@@ -5,7 +5,6 @@ using System.Linq;
 namespace TortaliaSoftware.NinjaDatabasePro
 {
     public class SingleIndex<T, TIndex> : BaseSingleIndex<T, TIndex>
-        where TIndex : IComparable, IComparable<TIndex>, IEquatable<TIndex>
         where T : class,new()
     {
 

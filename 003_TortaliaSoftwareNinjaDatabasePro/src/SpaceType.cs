@@ -9,7 +9,10 @@ namespace TortaliaSoftware.NinjaDatabasePro
         Structure = 16,
         Header = 32,
         Freespace = 64,
-        PrimaryKey = 128
+        PrimaryKey = 128,
+        Normal = 0,
+        FreeOnRollback = 3,
+        IndexPadding = 5
 
     }
 }

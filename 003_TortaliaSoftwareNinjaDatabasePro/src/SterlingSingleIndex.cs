@@ -135,7 +135,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
             NeedsSorted = true;
 
             // Contains uses the record's Equals, which SingleIndexRecord defines.
-            if (Style == IndexTypes.Unique && Records.Contains(indexRecord))
+            if (Style == IndexStyle.Unique && Records.Contains(indexRecord))
             {
                 throw new NinjaDbProException(Common.BuildUniqueIndexViolationMessage(indexValue, primaryKey, ClassName, IndexName));
             }

@@ -1,0 +1,8 @@
+namespace TortaliaSoftware.NinjaDatabasePro
+{
+    internal enum IndexType
+    {
+        PrimaryKey = 1,
+        ForeignKey = 2
+    }
+}

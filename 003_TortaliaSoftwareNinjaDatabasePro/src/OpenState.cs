@@ -1,0 +1,8 @@
+namespace TortaliaSoftware.NinjaDatabasePro
+{
+    internal enum OpenState
+    {
+        Closed = 0,
+        Open = 1
+    }
+}

@@ -1,0 +1,8 @@
+namespace TortaliaSoftware.NinjaDatabasePro
+{
+    public enum Relationship
+    {
+        Parent = 0,
+        Child = 1
+    }
+}
