@@ -235,8 +235,8 @@ namespace TortaliaSoftware.NinjaDatabasePro
         }
 
         /// <summary>
-        /// A refused value leaves the record rewritten in no index: the indexes already updated get
-        /// back the values of the stored record.
+        /// A refused value changes no index: the indexes already updated get back the values of the
+        /// stored record.
         /// </summary>
         public void UpdateObjectToIndexes(int tableId, Type type, object value, long primaryKey)
         {
@@ -349,19 +349,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
             record.PropertyNames = entry.Properties;
             record.SerializedDictionary = entry.Index.GetType().GetProperty("SerializedDictionary").GetValue(entry.Index, null);
 
-            // An xml import forces inserts of its own records only; this record may already exist.
-            var forceInsert = _db.ForceInsert;
-            _db.ForceInsert = false;
-
-            try
-            {
-                _db.Save(record);
-            }
-            finally
-            {
-                _db.ForceInsert = forceInsert;
-            }
-
+            _db.Save(record);
             entry.Index.IsDirty = false;
         }
 
@@ -390,7 +378,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
                 .SetValue(index, entry.IsComposite ? (object)record.PropertyNames : record.PropertyNames[0], null);
             indexType.GetProperty("SerializedDictionary").SetValue(index, record.SerializedDictionary, null);
             // The records come back in stored order, not sorted.
-            
+            index.NeedsSorted = true;
             return entry;
         }
 
