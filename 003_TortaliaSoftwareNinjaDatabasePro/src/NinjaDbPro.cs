@@ -2443,6 +2443,15 @@ namespace TortaliaSoftware.NinjaDatabasePro
         /// <param name="space">FreeOnRollback space to convert.</param>
         private void ConvertToNormalUnusedSpace(UnusedSpace space)
         {
+            // A space taken from the free list during the transaction is free already in the
+            // restored snapshot; adding it again would hand the same bytes out twice.
+            if (_unusedSpaces.Any(x => x.UnusedSpaceType == SpaceType.Normal &&
+                                       x.Offset <= space.Offset && space.Offset + space.Length <= x.Offset + x.Length))
+            {
+                _unusedSpaces.Remove(space);
+                return;
+            }
+
             // SingleOrDefault throws if two Normal spaces end at the same offset; the free list
             // must never hold overlapping spaces of the same type.
             var spaceBefore = _unusedSpaces.Where(x => 

@@ -340,6 +340,20 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
         }
 
         [Fact]
+        public void FailedListSaveIsRolledBackWithoutFreeingSpaceTwice()
+        {
+            SavePeople("Al");
+            Db.BeginTransaction();
+            SavePeople("Bo");
+            Db.RollbackTransaction();
+
+            Assert.ThrowsAny<Exception>(() => Db.Save(new List<Person> { new Person { Name = "Cy" }, new Person { Id = 99 } }));
+            SavePeople("Bo", "Cy");
+
+            Assert.Equal(new[] { "Al", "Bo", "Cy" }, Db.LoadAll<Person>().Select(p => p.Name));
+        }
+
+        [Fact]
         public void BulkOperationCommitsAndRollsBack()
         {
             Db.BeginBulkOperation();
