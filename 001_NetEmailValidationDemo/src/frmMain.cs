@@ -260,6 +260,11 @@ namespace NetEmailValidationDemo
             }
         }
 
+        private void exitToolStripMenuItem_Click(object sender, EventArgs e)
+        {
+            Close();
+        }
+
         private void importToolStripMenuItem_Click(object sender, EventArgs e)
         {
             try
