@@ -47,6 +47,7 @@ namespace CyreVan
             try
             {
                 // A clipboard failure is reported and the window stays open.
+                error.Steps = errorReproduce.ReproduceSteps;
                 GuiUtility.SetClipText(error.GetNotepadMessage());
             }
             catch (Exception ex)

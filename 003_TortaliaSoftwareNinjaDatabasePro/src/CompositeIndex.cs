@@ -230,13 +230,12 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
 
         /// <summary>
-        /// Orders by the serialized string, so this is text order, not the order of the original
-        /// values.
+        /// Orders member by member by the values themselves, as SortIndex does.
         /// </summary>
         public override List<long> GetAllPrimaryKeysDescending()
         {
             var descending = NonUniqueItems
-                .OrderByDescending(o => o.Index)
+                .OrderByDescending(o => o.Indexes, ValueOrder)
                 .Select(indexRecord => indexRecord.PrimaryKey)
                 .ToList();
 
@@ -263,8 +262,26 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
         public override void SortIndex()
         {
-            NonUniqueItems = NonUniqueItems.OrderBy(o => o.Index).ToList();
+            NonUniqueItems = NonUniqueItems.OrderBy(o => o.Indexes, ValueOrder).ToList();
         }
+
+        /// <summary>
+        /// Compares the first members that differ; a null comes before any value.
+        /// </summary>
+        private static readonly IComparer<object[]> ValueOrder = Comparer<object[]>.Create((x, y) =>
+        {
+            for (int i = 0; i < Math.Min(x.Length, y.Length); i++)
+            {
+                int result = Comparer<object>.Default.Compare(x[i], y[i]);
+
+                if (result != 0)
+                {
+                    return result;
+                }
+            }
+
+            return x.Length.CompareTo(y.Length);
+        });
 
         /// <summary>
         /// Returns the live list, not a copy, so callers see later inserts and deletes.

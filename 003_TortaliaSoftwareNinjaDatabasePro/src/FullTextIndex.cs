@@ -8,14 +8,14 @@ namespace TortaliaSoftware.NinjaDatabasePro
     {
         public List<SingleIndexRecord<T, string>> SearchByRegex(Regex searchRegex)
         {
-            return Query().Where(o => searchRegex.IsMatch(o.Index)).ToList();
+            return Query().Where(o => o.Index != null).Where(o => searchRegex.IsMatch(o.Index)).ToList();
 
         }
 
         public List<SingleIndexRecord<T, string>> SearchPhrase(string phrase, bool ignoreCase)
         {
             Regex searchRegex = BuildRegex(phrase, ignoreCase);
-            return Query().Where(o => searchRegex.IsMatch(o.Index)).ToList();
+            return Query().Where(o => o.Index != null).Where(o => searchRegex.IsMatch(o.Index)).ToList();
 
 
         }
@@ -27,7 +27,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
             List<Regex> searchRegexList = thirdLevelKeywords.Select(keyword => BuildRegex(keyword, ignoreCase)).ToList();
 
             // ReSharper disable ConvertToLambdaExpression
-            return Query().Select(item => new {item, matchAll = searchRegexList.All(searchRegex => searchRegex.IsMatch(item.Index))}).Where
+            return Query().Where(o => o.Index != null).Select(item => new {item, matchAll = searchRegexList.All(searchRegex => searchRegex.IsMatch(item.Index))}).Where
                 (f => f.matchAll).Select(f => f.item).ToList();
             // ReSharper restore ConvertToLambdaExpression
         }
@@ -39,7 +39,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
             List<Regex> searchRegexList = thirdLevelKeywords.Select(keyword => BuildRegex(keyword, ignoreCase)).ToList();
 
             // ReSharper disable ConvertToLambdaExpression
-            return Query().Select(item => new { item, matchAll = searchRegexList.Any(searchRegex => searchRegex.IsMatch(item.Index)) }).Where
+            return Query().Where(o => o.Index != null).Select(item => new { item, matchAll = searchRegexList.Any(searchRegex => searchRegex.IsMatch(item.Index)) }).Where
                 (f => f.matchAll).Select(f => f.item).ToList();
             // ReSharper restore ConvertToLambdaExpression
 

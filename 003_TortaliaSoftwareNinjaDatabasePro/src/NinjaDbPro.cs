@@ -2998,14 +2998,17 @@ namespace TortaliaSoftware.NinjaDatabasePro
             Func<IStorageStream, bool> foreignKeyReader = indexFileStream =>
             {
                 var parentTableId = _currentForeignKey == null ? ReadInt(indexFileStream) : _currentForeignKey.ParentTableId;
-                // Links whose parent table is truncated are dropped. Links whose child table alone
-                // is truncated are still collected, since only the parent table is checked here.
+                // Links whose parent or child table is truncated are dropped.
                 if (_tablesToDelete.Contains(parentTableId))
                 {
                     return true;
                 }
 
                 var childTableId = _currentForeignKey == null ? ReadInt(indexFileStream) : _currentForeignKey.ChildTableId;
+                if (_tablesToDelete.Contains(childTableId))
+                {
+                    return true;
+                }
 
                 var parentPrimaryKeyValue = _currentForeignKey == null ? ReadLong(indexFileStream) : _currentForeignKey.ParentPrimaryKeyValue;
                 var childPrimaryKeyValue = _currentForeignKey == null ? ReadLong(indexFileStream) : _currentForeignKey.ChildPrimaryKeyValue;
@@ -5190,6 +5193,8 @@ namespace TortaliaSoftware.NinjaDatabasePro
                 }
             }
 
+            // A deleted record may have stood here; its cached length is not this record's.
+            _dataRecordLengthsCache.Remove(newOffset);
             _dataFileStream.WriteByte((byte)DataFormat);
             WriteCustomData(_dataFileStream, data);
 
@@ -5264,6 +5269,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
                     if (TryRewriteWithLargerDataRecord(updateOffset, data, dataLength, oldDataLength, isIndexRecord,
                                     out newOffset))
                     {
+                        _dataRecordLengthsCache.Remove(newOffset);
                         return newOffset;
                     }
                 }
@@ -5317,7 +5323,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
             var value = ReadDataRecordLength(_dataFileStream);
             // The length is cached by offset; WriteDataRecord and UpdateDataFile remove stale
-            // entries when records move.
+            // entries when records move or are written where another stood.
             _dataRecordLengthsCache.Add(offset, value);
             return value;
         }
@@ -5532,15 +5538,15 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
                 tableId = _tablesId[saveItem.Type];
 
-                // As with inserts, custom indexes are updated before the data is rewritten.
-                _indexLogic.UpdateObjectToIndexes(tableId, saveItem.Type, saveItem.Value, primaryKey);
-
                 var indexOffset = KeysCache.GetPrimaryKeyDataOffset(tableId, primaryKey);
                 if (indexOffset == null)
                 {
                     throw new NinjaDbProException("Cannot find record of type {0} with primary key {1}.",
                                                     saveItem.Type.Name, primaryKey);
                 }
+
+                // As with inserts, custom indexes are updated before the data is rewritten.
+                _indexLogic.UpdateObjectToIndexes(tableId, saveItem.Type, saveItem.Value, primaryKey);
 
                 data = _serializer.Serialize(saveItem.Value, saveItem.Type);
 

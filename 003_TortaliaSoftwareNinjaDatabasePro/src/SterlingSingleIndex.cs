@@ -134,8 +134,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
             IsDirty = true;
             NeedsSorted = true;
 
-            // Contains uses the record's Equals, which SingleIndexRecord defines.
-            if (Style == IndexStyle.Unique && Records.Contains(indexRecord))
+            if (Style == IndexStyle.Unique && Records.Any(o => Common.Compare(o.Index, index)))
             {
                 throw new NinjaDbProException(Common.BuildUniqueIndexViolationMessage(indexValue, primaryKey, ClassName, IndexName));
             }

@@ -60,6 +60,22 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
             Assert.Empty(Db.CreateIndexQuery<Person, int>("ByAge", 50));
             Assert.Empty(Db.CreateIndexQuery<Person, int>("ByAge", 77));
             Assert.Equal(new[] { "Al", "Bo" }, NamesBy("ByName"));
+
+            // An update of a record that is not stored is refused before any index changes.
+            Assert.Throws<NinjaDbProException>(() => Db.Save(new Person { Id = 99, Name = "Zoe" }));
+            Assert.Equal(new[] { "Al", "Bo" }, NamesBy("ByName"));
+            Db.Save(new Person { Name = "Zoe" });
+        }
+
+        [Fact]
+        public void SterlingUniqueIndexRefusesADuplicateValue()
+        {
+            var people = SavePeople("Al", "Bo", "Al");
+            Db.Delete(people[2]);
+            Db.AddIndex(new SterlingSingleIndex<Person, string> { IndexName = "ByName", PropertyName = "Name", Style = IndexStyle.Unique });
+
+            Assert.Throws<NinjaDbProException>(() => Db.Save(new Person { Name = "Al" }));
+            Assert.Equal(new[] { "Al", "Bo" }, NamesBy("ByName"));
         }
 
         [Fact]
@@ -80,12 +96,26 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
         }
 
         [Fact]
+        public void CompositeIndexOrdersByTheValuesThemselves()
+        {
+            Db.Save(new Person { Name = "Oslo", Age = 9 });
+            Db.Save(new Person { Name = "Oslo", Age = 10 });
+            Db.Save(new Person { Name = "Paris", Age = 30 });
+            Db.Save(new Person { Name = "Lima", Age = 45 });
+            Db.AddCompositeIndex<Person>("CityAge", new List<string> { "Name", "Age" }, IndexStyle.NonUnique);
+
+            Assert.Equal(new[] { 45, 9, 10, 30 }, Db.LoadAllByIndex<Person>("CityAge", true).Select(p => p.Age));
+            Assert.Equal(new[] { 30, 10, 9, 45 }, Db.LoadAllByIndex<Person>("CityAge", false).Select(p => p.Age));
+        }
+
+        [Fact]
         public void FullTextIndexSearches()
         {
             Db.Save(new Note { Title = "a", Body = "The quick brown fox" });
             Db.Save(new Note { Title = "b", Body = "A lazy dog sleeps" });
             Db.AddFullTextIndex<Note>("Text", "Body");
             Db.Save(new Note { Title = "c", Body = "Quick dog" });
+            Db.Save(new Note { Title = "d" });
 
             Func<List<SingleIndexRecord<Note, string>>, IEnumerable<string>> titles =
                 records => records.Select(r => r.LazyValue.Title).OrderBy(t => t);

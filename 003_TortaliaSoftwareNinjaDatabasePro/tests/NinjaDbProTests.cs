@@ -191,6 +191,20 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
         }
 
         [Fact]
+        public void RecordWrittenWhereDeletedOnesStoodIsNotOverwritten()
+        {
+            var people = new[] { 'a', 'b', 'c', 'z' }.Select(c => new Person { Name = new string(c, 20) }).ToList();
+            Db.Save(people);
+            Db.Delete(people[0]);
+            Db.Delete(people[1]);
+            var d = Db.Save(new Person { Name = new string('d', 40) });
+            Db.Delete(people[2]);
+            Db.Save(new Person { Name = "eeeee" });
+
+            Assert.Equal(new string('d', 40), Db.Load<Person>(d.Id).Name);
+        }
+
+        [Fact]
         public void SaveListSavesEveryRecord()
         {
             Db.Save(new List<Person> { new Person { Name = "A" }, new Person { Name = "B" } });
@@ -276,6 +290,19 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
             Assert.Equal(2, Db.Truncate<Person>());
             Assert.Equal(0, Db.RowCount<Person>());
             Assert.Equal(1, Db.RowCount<Note>());
+        }
+
+        [Fact]
+        public void TruncatingAChildTableDropsItsLinks()
+        {
+            // Order's table comes first, so the table id OrderLine frees is given out again.
+            var order = Db.Save(new Order { Number = "A-1" });
+            order.Lines = new List<OrderLine> { new OrderLine { Product = "Pen" }, new OrderLine { Product = "Ink" } };
+            Db.Save(order);
+            Db.Truncate<OrderLine>();
+            Db.Save(new OrderLine { Product = "Loose" });
+
+            Assert.Equal("A-1", Db.Load<Order>(order.Id).Number);
         }
 
         [Fact]
