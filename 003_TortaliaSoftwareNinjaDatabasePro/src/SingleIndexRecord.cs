@@ -41,15 +41,5 @@ namespace TortaliaSoftware.NinjaDatabasePro
                 _lazyValue = value;
             }
         }
-
-        public override bool Equals(object obj)
-        {
-            return obj is SingleIndexRecord<T, TIndex> && ((SingleIndexRecord<T, TIndex>)obj).PrimaryKey.Equals(PrimaryKey);
-        }
-
-        public override int GetHashCode()
-        {
-            return PrimaryKey.GetHashCode();
-        }
     }
 }
