@@ -170,7 +170,10 @@ namespace NetEmailValidationDemo
          
 
                 // These are attached before ValidateListAsync so no early event is missed.
-                // CompletionEvent detaches them.
+                // CompletionEvent detaches them; any left by a start that threw are detached first.
+                _valid.ProgressEvent -= ProgressEvent;
+                _valid.ValidationCompleteEvent -= CompletionEvent;
+                _valid.ResponseReceivedEvent -= ResponseReceivedEvent;
                 _valid.ProgressEvent += ProgressEvent;
                 _valid.ValidationCompleteEvent += CompletionEvent;
                 _valid.ResponseReceivedEvent += ResponseReceivedEvent;

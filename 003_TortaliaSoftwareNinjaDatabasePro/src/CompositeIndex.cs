@@ -157,7 +157,10 @@ namespace TortaliaSoftware.NinjaDatabasePro
                 UniqueItems.Remove(removeIndex);
             }
 
-            var indexRecord = new CompositeIndexRecord<T>(this, primaryKey, indexValue);
+            // The record NonUniqueItems holds is shared, so a cleared or reloaded value is seen
+            // through both maps; UpdateIndexRecords sets its new value.
+            var indexRecord = NonUniqueItems.FirstOrDefault(o => o.PrimaryKey == primaryKey) ??
+                              new CompositeIndexRecord<T>(this, primaryKey, indexValue);
             UniqueItems.Add(indexValue, indexRecord);
             IsDirty = true;
         }
@@ -169,7 +172,8 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
             if (indexRecord == null)
             {
-                indexRecord = new CompositeIndexRecord<T>(this, primaryKey, indexValue);
+                // A Unique index adds the record UpdateUniqueIndex has just put in UniqueItems.
+                indexRecord = Style == IndexStyle.Unique ? UniqueItems[indexValue] : new CompositeIndexRecord<T>(this, primaryKey, indexValue);
                 NonUniqueItems.Add(indexRecord);
                 IsDirty = true;
                 NeedsSorted = true;

@@ -118,6 +118,12 @@ public class IsolatedStorageDatabase : BaseStorageLogic, IStorage
                 _store.DeleteFile(Path.Combine(dir, file));
             }
 
+            // Subdirectories are emptied and deleted the same way.
+            foreach (var subDir in _store.GetDirectoryNames(Path.Combine(dir, "*")))
+            {
+                DeleteDirectory(Path.Combine(dir, subDir));
+            }
+
             //Delete the directory
             _store.DeleteDirectory(dir);
         }
@@ -410,8 +416,10 @@ internal class ExportSchemaLogic
             return;
 
         // First throws if the type is registered but has no schema entry, for example after the
-        // schema file was replaced.
+        // schema file was replaced. The type leaves the registered list too, so registering it
+        // again restores its entry.
         SchemaClasses.Remove(SchemaClasses.First(o => o.FullName == type.FullName));
+        _registeredTypes.Remove(type);
         SaveSchema(_schemaClasses);
     }
 
@@ -431,10 +439,11 @@ internal class ExportSchemaLogic
         if (!_db.Storage.FileExists(this.FilePath))
             return 0;
 
-        // On an encrypted schema this is the decrypted length, not the size on disk. If loading
-        // fails, LoadBytesFromAFile returns null and this line throws.
-        byte[] bytes = LoadBytesFromAFile(this.FilePath);
-        return bytes.Length;
+        // The file is opened, not read, so an encrypted schema gives its size on disk.
+        using (IStorageStream stream = _db.Storage.StreamFactory(this.FilePath, FileMode.Open, FileAccess.Read))
+        {
+            return stream.Length;
+        }
     }
 
     #region Properties
@@ -465,8 +474,6 @@ internal class ExportSchemaLogic
                 else
                 {
                     byte[] rawData = LoadBytesFromAFile(this.FilePath);
-                    // If reading or decrypting the file fails, the raw data is null, and it is
-                    // passed to the deserializer as it is.
                     _schemaClasses = _serializer.Deserialize<List<SchemaClass>>(rawData);
                 }
             }
@@ -506,8 +513,8 @@ internal class ExportSchemaLogic
     /// <returns></returns>
     private byte[] LoadBytesFromAFile(string filePath)
     {
-        // Any failure while opening, reading or decrypting is turned into a null return rather
-        // than an exception.
+        // Any failure while opening, reading or decrypting is reported as a NinjaDbProException
+        // that names the file.
         try
         {
             byte[] fileContent;
@@ -540,9 +547,9 @@ internal class ExportSchemaLogic
 
             return fileContent;
         }
-        catch (Exception)
+        catch (Exception ex)
         {
-            return null;
+            throw new NinjaDbProException("Unable to read {0}: {1}", filePath, ex.Message);
         }
     }
 
@@ -914,10 +921,8 @@ internal class ExportSchemaLogic
             result = property.GetGetMethod();
             if (result != null)
             {
-                // A property counts as static only when every accessor it has is static. A
-                // property with only a getter is always reported as non-static, because value
-                // starts out false and the AND keeps it false.
-                value &= result.IsStatic;
+                // A property counts as static only when every accessor it has is static.
+                value = result.IsStatic && (value || property.GetSetMethod() == null);
             }
         }
 

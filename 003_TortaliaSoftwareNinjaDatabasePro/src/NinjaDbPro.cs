@@ -193,10 +193,12 @@ namespace TortaliaSoftware.NinjaDatabasePro
         /// <returns></returns>
         public long GetNextPrimaryKeyValue<T>() where T : class, new()
         {
-            // The open check runs outside the lock and the public overload takes no lock, so a
-            // concurrent Save can hand out the same key value.
-            CheckIsOpened();
-            return GetNextPrimaryKeyValue(typeof(T));
+            // The lock keeps a concurrent Save from handing out the same key value.
+            lock (_locker)
+            {
+                CheckIsOpened();
+                return GetNextPrimaryKeyValue(typeof(T));
+            }
         }
 
         /// <summary>
@@ -603,6 +605,8 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
                 _indexCache = null;
                 _transactionCache.Clear();
+                // Link deletions queued during the transaction belong to the discarded index.
+                _foreignKeysToDelete.Clear();
 
                 _indexFileStream.Close();
                 _dataFileStream.Close();
@@ -991,6 +995,9 @@ namespace TortaliaSoftware.NinjaDatabasePro
                 {
                     Storage.CreateDirectory(DatabaseDirectory);
                 }
+
+                // Streams left by an open that failed are closed first.
+                CloseStreams();
 
                 // OpenOrCreate creates either missing file, so one file lost on its own leaves an
                 // empty file next to a full one rather than failing.
@@ -3469,6 +3476,12 @@ namespace TortaliaSoftware.NinjaDatabasePro
                             _currentForeignKey.ParentOffset = newOffset;
                         }
                     }
+                    else if (_currentForeignKey == null)
+                    {
+                        // An unmoved parent's offset is stepped over, so the stream stands at the
+                        // child offset field.
+                        indexFileStream.Seek(8, SeekOrigin.Current);
+                    }
 
                     if (primaryKeysToCheck.ContainsKey(childTableId) &&
                         primaryKeysToCheck[childTableId].ContainsKey(childPrimaryKeyValue))
@@ -5351,7 +5364,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
         /// <summary>
         /// Determines whether the value needs to be saved.
-        /// A value without an IsDirty property, with IsDirty set or without a primary key is dirty.
+        /// A value without an IsDirty property, with IsDirty true or null, or without a primary key is dirty.
         /// </summary>
         /// <param name="value">The value.</param>
         /// <returns></returns>
@@ -5360,7 +5373,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
             var type = value.GetType();
             var isDirtyProperty = GetIsDirtyProperty(type);
 
-            if (isDirtyProperty == null || (bool)isDirtyProperty.GetValue(value, null))
+            if (isDirtyProperty == null || (bool?)isDirtyProperty.GetValue(value, null) != false)
             {
                 return true;
             }
@@ -5395,6 +5408,12 @@ namespace TortaliaSoftware.NinjaDatabasePro
                     isDirtyProperty.SetValue(saveItem.Value, false, null);                    
                 }
                 Insert(saveItem, primaryKey);
+
+                // A kept key above the counted one raises the counter, so later inserts skip it.
+                if (_maxIds.ContainsKey(saveItem.Type) && _maxIds[saveItem.Type] < primaryKey)
+                {
+                    _maxIds[saveItem.Type] = primaryKey;
+                }
             }
             else if (primaryKey == 0)
             {
@@ -5814,7 +5833,9 @@ namespace TortaliaSoftware.NinjaDatabasePro
                     //We simply allow Transaction operations when we detect changes from the root
                     isDirty = GetIsDirtyValue(value);
 
-                    if (isDirty)
+                    // Each item that needs saving is validated by its own IsDirty, since the root's
+                    // is cleared once the root is saved.
+                    if (GetIsDirtyValue(queueItem.Value))
                     {
                         ValidateConstraints(queueItem.Type, queueItem.Value);
                     }
@@ -6029,8 +6050,8 @@ namespace TortaliaSoftware.NinjaDatabasePro
                 {
                     for (var i = 0; i < list.Count; i++)
                     {
-                        // IsDeleted true turns the save into a delete.
-                        if (isDeletedProperty != null && (bool)isDeletedProperty.GetValue(list[i], null))
+                        // IsDeleted true turns the save into a delete; false or null saves.
+                        if (isDeletedProperty != null && (bool?)isDeletedProperty.GetValue(list[i], null) == true)
                         {
                             var primaryKey = Convert.ToInt64(primaryKeyProperty.GetValue(list[i], null));
                             DeleteTree(type, primaryKey);

@@ -120,7 +120,10 @@ namespace TortaliaSoftware.NinjaDatabasePro
                 UniqueItems.Remove(oldIndex);
             }
 
-            var entry = new SingleIndexRecord<T, TIndex>(this, primaryKey, newIndex);
+            // The record NonUniqueItems holds is shared, so a cleared or reloaded value is seen
+            // through both maps; UpdateIndexRecords sets its new value.
+            var entry = NonUniqueItems.FirstOrDefault(o => o.PrimaryKey == primaryKey) ??
+                        new SingleIndexRecord<T, TIndex>(this, primaryKey, newIndex);
             UniqueItems.Add(newIndex, entry);
             IsDirty = true;
         }
@@ -133,7 +136,8 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
             if (itemFound == null)
             {
-                itemFound = new SingleIndexRecord<T, TIndex>(this, primaryKey, newIndex);
+                // A Unique index adds the record UpdateUniqueIndex has just put in UniqueItems.
+                itemFound = Style == IndexStyle.Unique ? UniqueItems[newIndex] : new SingleIndexRecord<T, TIndex>(this, primaryKey, newIndex);
                 NonUniqueItems.Add(itemFound);
                 IsDirty = true;
                 NeedsSorted = true;

@@ -64,7 +64,15 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
             // An update of a record that is not stored is refused before any index changes.
             Assert.Throws<NinjaDbProException>(() => Db.Save(new Person { Id = 99, Name = "Zoe" }));
             Assert.Equal(new[] { "Al", "Bo" }, NamesBy("ByName"));
-            Db.Save(new Person { Name = "Zoe" });
+            var zoe = Db.Save(new Person { Name = "Zoe" });
+
+            // After a key changes, an exact match still gives the record as it is now saved.
+            zoe.Name = "Zed";
+            Db.Save(zoe);
+            Assert.Equal("Zed", Db.CreateIndexQuery<Person, string>("ByName", "Zed").Single().LazyValue.Name);
+            zoe.Age = 9;
+            Db.Save(zoe);
+            Assert.Equal(9, Db.CreateIndexQuery<Person, string>("ByName", "Zed").Single().LazyValue.Age);
         }
 
         [Fact]
@@ -93,6 +101,15 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
             Assert.Equal(new long[] { 3, 2, 1 }, Db.LoadAllByIndex<Person>("NameAge", true).Select(p => p.Id));
             Assert.Equal(new long[] { 1, 2, 3 }, Db.LoadAllByIndex<Person>("NameAge", false).Select(p => p.Id));
             Assert.Throws<NinjaDbProException>(() => Db.Save(new Person { Name = "Bo", Age = 1 }));
+
+            // After a key changes, an exact match still gives the record as it is now saved.
+            var al = Db.Load<Person>(2);
+            al.Age = 5;
+            Db.Save(al);
+            Assert.Equal("Al", Db.CreateCompositeIndexQuery<Person>("NameAge", new List<object> { "Al", 5 }).Single().LazyValue.Name);
+            al.Born = Born;
+            Db.Save(al);
+            Assert.Equal(Born, Db.CreateCompositeIndexQuery<Person>("NameAge", new List<object> { "Al", 5 }).Single().LazyValue.Born);
         }
 
         [Fact]

@@ -53,6 +53,17 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
         public string Plan { get; set; }
     }
 
+    public class Chore
+    {
+        public long Id { get; set; }
+        public string Title { get; set; }
+        public bool? IsDirty { get; set; }
+        public bool? IsDeleted { get; set; }
+
+        [ForeignKey(Relationship.Child)]
+        public List<Account> Helpers { get; set; }
+    }
+
     public class RecordingTrigger : ITrigger
     {
         public TriggerAction TriggerAction { get; set; }
@@ -177,6 +188,13 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
 
             Assert.Equal(1, Db.RowCount<Person>());
             Assert.Equal("Alicia", Db.Load<Person>(person.Id).Name);
+
+            // An IsDirty left null counts as dirty.
+            var chore = Db.Save(new Chore { Title = "Sweep" });
+            chore.Title = "Mop";
+            chore.IsDirty = null;
+            Db.Save(chore);
+            Assert.Equal("Mop", Db.Load<Chore>(chore.Id).Title);
         }
 
         [Fact]
@@ -209,6 +227,10 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
         {
             Db.Save(new List<Person> { new Person { Name = "A" }, new Person { Name = "B" } });
             Assert.Equal(new[] { "A", "B" }, Db.LoadAll<Person>().Select(p => p.Name));
+
+            // An IsDeleted left null saves the record.
+            Db.Save(new List<Chore> { new Chore { Title = "Sweep" } });
+            Assert.Equal(1, Db.RowCount<Chore>());
         }
 
         [Fact]
@@ -328,6 +350,13 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
             Assert.Equal(new[] { "B", "C" }, Db.LoadAll<Person>().Select(p => p.Name));
             Reopen();
             Assert.Equal(new[] { "B", "C" }, Db.LoadAll<Person>().Select(p => p.Name));
+
+            // Packing straight after an open moves a child whose parent stays where it was.
+            var order = Db.Save(new Order { Number = "A-1", Lines = new List<OrderLine> { new OrderLine { Product = "Pen" }, new OrderLine { Product = "Ink" } } });
+            Db.Delete(order.Lines[0]);
+            Reopen();
+            Db.Pack();
+            Assert.Equal("Ink", Db.LoadAllWithChildren<Order>().Single().Lines.Single().Product);
         }
     }
 
@@ -352,6 +381,15 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
             Assert.Equal(new[] { "Kept", "Committed" }, Db.LoadAll<Person>().Select(p => p.Name));
             Reopen();
             Assert.Equal(new[] { "Kept", "Committed" }, Db.LoadAll<Person>().Select(p => p.Name));
+
+            // Links a rolled-back save was to replace are kept.
+            var order = Db.Save(new Order { Number = "A-1", Lines = new List<OrderLine> { new OrderLine { Product = "Pen" } } });
+            Db.BeginTransaction();
+            order.Lines = new List<OrderLine> { new OrderLine { Product = "Ink" } };
+            Db.Save(order);
+            Db.RollbackTransaction();
+            Reopen();
+            Assert.Equal("Pen", Db.LoadAllWithChildren<Order>().Single().Lines.Single().Product);
         }
 
         [Fact]
@@ -428,6 +466,12 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
 
             Assert.Contains("<Name>A</Name>", xml);
             Assert.Equal(new[] { "A", "B" }, Db.LoadAll<Person>().Select(p => p.Name));
+
+            // Keys imported after a key was given out are not given out again.
+            Db.Truncate<Person>();
+            SavePeople("C");
+            Db.ImportTableFromXml<Person>(xml.Replace("<Id>1</Id>", "<Id>5</Id>"));
+            Assert.Equal(6, SavePeople("D")[0].Id);
         }
 
         [Fact]
@@ -441,6 +485,13 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
 
             var table = Db.LoadSchema().Single(t => t.TableType == typeof(Person));
             Assert.Contains(table.Fields, f => f.Name == "Age" && f.FieldType == typeof(int));
+
+            // A type removed and registered again gets its entry back.
+            var schema = new ExportSchemaLogic(Db);
+            schema.RegisterType(typeof(Note));
+            schema.RemoveType(typeof(Note));
+            schema.RegisterType(typeof(Note));
+            Assert.Contains(schema.GetSchema(), s => s.Name == "Note");
         }
     }
 
@@ -475,6 +526,10 @@ namespace TortaliaSoftware.NinjaDatabasePro.Tests
 
             var saved = Db.Save(new Account { UserName = "bob", Code = "12345" });
             Assert.Equal("basic", Db.Load<Account>(saved.Id).Plan);
+
+            // A child is checked too when the root has an IsDirty flag.
+            Assert.Throws<NinjaDbProException>(() => Db.Save(new Chore { IsDirty = true, Helpers = new List<Account> { new Account() } }));
+            Assert.Equal(1, Db.RowCount<Account>());
         }
     }
 
