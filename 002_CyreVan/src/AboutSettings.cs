@@ -16,7 +16,7 @@ namespace CyreVan
         /// their own fields. Each instance creates its own object, so two settings objects never
         /// share these values.
         /// </summary>
-        RegistrationWindow.Ⴈ _registrationInfo = new RegistrationWindow.Ⴈ();
+        RegistrationWindow.RegistrationDetails _registrationDetails = new RegistrationWindow.RegistrationDetails();
 
         /// <summary>
         /// Window Title
@@ -41,10 +41,10 @@ namespace CyreVan
         /// </summary>
         public String CompanyName
         {
-            // Reads and writes go straight through to the registration info, so a change there
+            // Reads and writes go straight through to the registration details, so a change there
             // shows up here.
-            get { return _registrationInfo.Ⴐ; }
-            set { _registrationInfo.Ⴐ = value; }
+            get { return _registrationDetails.CompanyName; }
+            set { _registrationDetails.CompanyName = value; }
         }
 
         /// <summary>
@@ -52,8 +52,8 @@ namespace CyreVan
         /// </summary>
         public String SalesEmail
         {
-            get { return _registrationInfo.Ⴍ; }
-            set { _registrationInfo.Ⴍ = value; }
+            get { return _registrationDetails.SalesEmail; }
+            set { _registrationDetails.SalesEmail = value; }
         }
 
         /// <summary>
@@ -61,8 +61,8 @@ namespace CyreVan
         /// </summary>
         public String SalesPhone
         {
-            get { return _registrationInfo.Ⴅ; }
-            set { _registrationInfo.Ⴅ = value; }
+            get { return _registrationDetails.SalesPhone; }
+            set { _registrationDetails.SalesPhone = value; }
         }
 
         /// <summary>
@@ -92,8 +92,8 @@ namespace CyreVan
         /// </summary>
         public String LicenseStatus
         {
-            get { return _registrationInfo.Ⴓ; }
-            set { _registrationInfo.Ⴓ = value; }
+            get { return _registrationDetails.LicenseStatus; }
+            set { _registrationDetails.LicenseStatus = value; }
         }
 
         /// <summary>

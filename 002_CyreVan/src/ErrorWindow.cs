@@ -86,13 +86,13 @@ namespace CyreVan
             if (true == GuiUtility.ShowEmailWindow(false))
             {
                 //Email error report to support
-                if (true == SendEmail10())
+                if (true == SendEmailSmtp())
                 {
                     GuiException.MessageBoxErrorHandler = false;
                     Close();
                 }
 
-                // Returns without the other methods even when SendEmail10 fails, because its catch
+                // Returns without the other methods even when SendEmailSmtp fails, because its catch
                 // has already opened the prefilled mail link.
                 return;
             }
@@ -145,9 +145,8 @@ namespace CyreVan
         /// Send an email using the SMTP protocol to support
         /// </summary>
         /// <returns></returns>
-        private bool SendEmail10()
+        private bool SendEmailSmtp()
         {
-            bool ret;
             string subject = error.ProgramName + " Error Report";
             string attachments = string.Empty;
             EmailEngine engine = new EmailEngine();
@@ -158,8 +157,7 @@ namespace CyreVan
                 if (string.Empty == error.SmtpServer)
                 {
                     SendEmailManually(error.GetManualEmailMessage());
-                    ret = true;
-                    return ret;
+                    return true;
                 }
 
                 engine.SmtpServer = error.SmtpServer;
@@ -172,15 +170,13 @@ namespace CyreVan
                 attachments = attachments + error.ScreenShot + ";";
                 attachments = attachments + error.EventLogText + ";";
                 engine.SendEmail(error.Email, error.SupportEmail, subject, body, attachments);
-                ret = true;
-                return ret;
+                return true;
             }
             catch (Exception ex1)
             {
                 GuiException.HandleException(ex1);
                 SendEmailManually(error.GetManualEmailMessage());
-                ret = false;
-                return ret;
+                return false;
             }
         }
 

@@ -11,15 +11,14 @@ namespace CyreVan
     public partial class RegistrationWindow : Window
     {
         /// <summary>
-        /// Company name (Ⴐ), sales email (Ⴍ), sales phone (Ⴅ) and license status (Ⴓ), kept by
-        /// AboutSettings
+        /// Company name, sales email, sales phone and license status, kept by AboutSettings
         /// </summary>
-        internal sealed class Ⴈ
+        internal sealed class RegistrationDetails
         {
-            public String Ⴐ;
-            public String Ⴍ;
-            public String Ⴅ;
-            public String Ⴓ;
+            public String CompanyName;
+            public String SalesEmail;
+            public String SalesPhone;
+            public String LicenseStatus;
         }
 
         RegistrationInfo registration;
