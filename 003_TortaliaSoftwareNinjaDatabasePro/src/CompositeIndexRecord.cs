@@ -19,7 +19,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
         public long PrimaryKey;
 
         /// <summary>
-        /// Uses ObjectArraySerializer to serizlie a list of indexes 
+        /// Uses ObjectArrayStringSerializer to serialize a list of indexes 
         /// </summary>
         internal string Index
         {

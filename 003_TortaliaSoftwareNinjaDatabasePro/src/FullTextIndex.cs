@@ -22,9 +22,9 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
         public List<SingleIndexRecord<T, string>> SearchAllKeywords(string keywords, bool ignoreCase)
         {
-            string[] thirdLevelKeywords = keywords.Split(new char[] { ' ', ',' }, System.StringSplitOptions.RemoveEmptyEntries);
+            string[] splitKeywords = keywords.Split(new char[] { ' ', ',' }, System.StringSplitOptions.RemoveEmptyEntries);
 
-            List<Regex> searchRegexList = thirdLevelKeywords.Select(keyword => BuildRegex(keyword, ignoreCase)).ToList();
+            List<Regex> searchRegexList = splitKeywords.Select(keyword => BuildRegex(keyword, ignoreCase)).ToList();
 
             // ReSharper disable ConvertToLambdaExpression
             return Query().Where(o => o.Index != null).Select(item => new {item, matchAll = searchRegexList.All(searchRegex => searchRegex.IsMatch(item.Index))}).Where
@@ -34,13 +34,13 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
         public List<SingleIndexRecord<T, string>> SearchAnyKeywords(string keywords, bool ignoreCase)
         {
-            string[] thirdLevelKeywords = keywords.Split(new char[] { ' ', ',' }, System.StringSplitOptions.RemoveEmptyEntries);
+            string[] splitKeywords = keywords.Split(new char[] { ' ', ',' }, System.StringSplitOptions.RemoveEmptyEntries);
 
-            List<Regex> searchRegexList = thirdLevelKeywords.Select(keyword => BuildRegex(keyword, ignoreCase)).ToList();
+            List<Regex> searchRegexList = splitKeywords.Select(keyword => BuildRegex(keyword, ignoreCase)).ToList();
 
             // ReSharper disable ConvertToLambdaExpression
-            return Query().Where(o => o.Index != null).Select(item => new { item, matchAll = searchRegexList.Any(searchRegex => searchRegex.IsMatch(item.Index)) }).Where
-                (f => f.matchAll).Select(f => f.item).ToList();
+            return Query().Where(o => o.Index != null).Select(item => new { item, matchAny = searchRegexList.Any(searchRegex => searchRegex.IsMatch(item.Index)) }).Where
+                (f => f.matchAny).Select(f => f.item).ToList();
             // ReSharper restore ConvertToLambdaExpression
 
         }
