@@ -134,7 +134,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
                     return; //No need to update
                 }
 
-                msg = Common.BuildUniqueIndexViolationMessage(indexValue.ToString(), primaryKey, ClassName,
+                msg = Common.BuildUniqueIndexViolationMessage(indexValue, primaryKey, ClassName,
                                                               IndexName);
                 throw new NinjaDbProException(msg);
             }
@@ -224,12 +224,10 @@ namespace TortaliaSoftware.NinjaDatabasePro
             // The value to find is converted to a string, so callers pass the serialized form.
             string indexToFind = (string)Common.ChangeType(indexValue, typeof(object), typeof(string));
 
-            List<long> primaryKeys =
+            return
                 NonUniqueItems.Where(nonUniqueItem => Common.Compare(nonUniqueItem.Index, indexToFind)).Select(
                     nonUniqueItem => nonUniqueItem.PrimaryKey).
                     ToList();
-
-            return primaryKeys;
         }
 
 
@@ -238,12 +236,10 @@ namespace TortaliaSoftware.NinjaDatabasePro
         /// </summary>
         public override List<long> GetAllPrimaryKeysDescending()
         {
-            var descending = NonUniqueItems
+            return NonUniqueItems
                 .OrderByDescending(o => o.Indexes, ValueOrder)
                 .Select(indexRecord => indexRecord.PrimaryKey)
                 .ToList();
-
-            return descending;
         }
 
 
@@ -255,11 +251,9 @@ namespace TortaliaSoftware.NinjaDatabasePro
                 NeedsSorted = false;
             }
 
-            var descending = NonUniqueItems
+            return NonUniqueItems
                 .Select(indexRecord => indexRecord.PrimaryKey)
                 .ToList();
-
-            return descending;
         }
 
 

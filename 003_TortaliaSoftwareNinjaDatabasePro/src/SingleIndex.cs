@@ -178,11 +178,9 @@ namespace TortaliaSoftware.NinjaDatabasePro
         {
             var indexToFind = (TIndex)Common.ChangeType(indexValue, typeof(Object), typeof(TIndex));
 
-            var pkList = (from nonUniqueItem in NonUniqueItems
-                          where Common.Compare(nonUniqueItem.Index, indexToFind)
-                          select nonUniqueItem.PrimaryKey).ToList();
-
-            return pkList;
+            return (from nonUniqueItem in NonUniqueItems
+                    where Common.Compare(nonUniqueItem.Index, indexToFind)
+                    select nonUniqueItem.PrimaryKey).ToList();
         }
 
         public override List<long> GetAllPrimaryKeysDescending()

@@ -65,22 +65,18 @@ namespace TortaliaSoftware.NinjaDatabasePro
             // Converts the value to TIndex first, so it must be convertible to the index type.
             TIndex indexToFind = (TIndex)Common.ChangeType(indexValue, typeof(object), typeof(TIndex));
 
-            List<long> primaryKeys =
+            return
                 Records.Where(nonUniqueItem => Common.Compare(nonUniqueItem.Index, indexToFind)).Select(
                     nonUniqueItem => nonUniqueItem.PrimaryKey).ToList();
-
-            return primaryKeys;
         }
 
 
         public override List<long> GetAllPrimaryKeysDescending()
         {
-            var descending = Records
+            return Records
                 .OrderByDescending(o => o.Index)
                 .Select(indexRecord => indexRecord.PrimaryKey)
                 .ToList();
-
-            return descending;
         }
 
 
@@ -94,11 +90,9 @@ namespace TortaliaSoftware.NinjaDatabasePro
                 NeedsSorted = false;
             }
 
-            var descending = Records
+            return Records
                 .Select(indexRecord => indexRecord.PrimaryKey)
                 .ToList();
-
-            return descending;
         }
 
 
@@ -118,11 +112,9 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
         public override List<SingleIndexRecord<T, TIndex>> GetIndexRecordExactMatch(TIndex indexValue)
         {
-            List<SingleIndexRecord<T, TIndex>> results = Records
+            return Records
                 .Where(o => Common.Compare(o.Index, indexValue))
                 .ToList();
-
-            return (results);
         }
 
         public override void Insert(long primaryKey, object indexValue)
