@@ -2791,12 +2791,12 @@ namespace TortaliaSoftware.NinjaDatabasePro
                 return childForeignKeys;
             }
 
-            var childForeignKeyss = KeysCache.GetForeignKeys().Where(item =>
+            var matchingForeignKeys = KeysCache.GetForeignKeys().Where(item =>
                 item.Key.ParentTableId == parentTableId &&
                 item.Key.ChildTableId == childTableId &&
                 item.Key.ParentPrimaryKeyValue == parentPrimaryKey);
 
-            foreach (var item in childForeignKeyss)
+            foreach (var item in matchingForeignKeys)
             {
                 childForeignKeys.Add(item.Key);
             }
@@ -3344,20 +3344,18 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
             foreach (KeyValuePair<int, List<long>> pair in toDelete)
             {
-                var currentPair = pair;
-
-                if (_indexLogic.GetIndexesForType(currentPair.Key).Count > 0)
+                if (_indexLogic.GetIndexesForType(pair.Key).Count > 0)
                 {
                     foreach (long primaryKeyValue in pair.Value)
                     {
-                        _indexLogic.RemoveObjectFromIndexes(currentPair.Key,primaryKeyValue);
+                        _indexLogic.RemoveObjectFromIndexes(pair.Key,primaryKeyValue);
                     }
 
                     // Inside a transaction dirty indexes stay in memory until CommitTransaction
                     // saves them.
                     if (!IsTransactionOpen)
                     {
-                        _indexLogic.SaveTableIndexIfDirty(currentPair.Key);
+                        _indexLogic.SaveTableIndexIfDirty(pair.Key);
                     }
                 }
             }
@@ -3976,9 +3974,9 @@ namespace TortaliaSoftware.NinjaDatabasePro
         private void LoadList(Queue<LoadItem> loadQueue, LoadItem queueItem, Type childType,
             List<ForeignKey> childForeignKeys)
         {
-            var arrayType = typeof(List<>).MakeGenericType(childType);
+            var listType = typeof(List<>).MakeGenericType(childType);
 
-            var childList = (IList)Activator.CreateInstance(arrayType);
+            var childList = (IList)Activator.CreateInstance(listType);
 
             foreach (var childForeignKey in childForeignKeys)
             {
@@ -6359,7 +6357,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
 
                     if (indexOffset != null)
                     {
-                        var returnedObject = (object)ReadRecord(indexOffset.Value, type, primaryKey);
+                        var returnedObject = ReadRecord(indexOffset.Value, type, primaryKey);
 
                         LoadEntireTree(returnedObject, type, primaryKey);
 
