@@ -224,8 +224,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
             // The value to find is converted to a string, so callers pass the serialized form.
             string indexToFind = (string)Common.ChangeType(indexValue, typeof(object), typeof(string));
 
-            return
-                NonUniqueItems.Where(nonUniqueItem => Common.Compare(nonUniqueItem.Index, indexToFind)).Select(
+            return NonUniqueItems.Where(nonUniqueItem => Common.Compare(nonUniqueItem.Index, indexToFind)).Select(
                     nonUniqueItem => nonUniqueItem.PrimaryKey).
                     ToList();
         }

@@ -65,8 +65,7 @@ namespace TortaliaSoftware.NinjaDatabasePro
             // Converts the value to TIndex first, so it must be convertible to the index type.
             TIndex indexToFind = (TIndex)Common.ChangeType(indexValue, typeof(object), typeof(TIndex));
 
-            return
-                Records.Where(nonUniqueItem => Common.Compare(nonUniqueItem.Index, indexToFind)).Select(
+            return Records.Where(nonUniqueItem => Common.Compare(nonUniqueItem.Index, indexToFind)).Select(
                     nonUniqueItem => nonUniqueItem.PrimaryKey).ToList();
         }
 
